@@ -89,6 +89,20 @@ public class ChannelCommandQueue : IDisposable
         return await tcs.Task;
     }
 
+    /// <summary>
+    /// 执行命令 (带超时：超时后与取消相同，命令被丢弃或中止)
+    /// </summary>
+    public async Task<T> ExecuteAsync<T>(
+        Func<IChannel, CancellationToken, Task<T>> commandFunc,
+        int timeoutMs,
+        CancellationToken ct,
+        int priority = 0)
+    {
+        using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeoutCts.CancelAfter(timeoutMs);
+        return await ExecuteAsync(commandFunc, priority, timeoutCts.Token);
+    }
+
     private async Task ProcessCommandsAsync()
     {
         _logger?.LogDebug("通道 {Channel} 命令队列处理器已启动", _channel.Name);

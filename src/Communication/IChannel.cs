@@ -3,7 +3,7 @@ namespace SpsController.Core.Communication;
 /// <summary>
 /// 通道行为契约 - 所有通道类型的统一接口
 /// </summary>
-public interface IChannel
+public interface IChannel : IDisposable
 {
     /// <summary>
     /// 通道名称（唯一标识）
@@ -38,9 +38,4 @@ public interface IChannel
     /// 清空通道缓冲区（用于丢弃过时的通知或错误数据）
     /// </summary>
     void ClearBuffers();
-
-    /// <summary>
-    /// 销毁资源
-    /// </summary>
-    void Dispose();
 }

@@ -97,6 +97,9 @@ public class TcpChannel : IChannel, IDisposable
             var response = new byte[expectedResponseLength];
             int offset = 0;
             var deadline = DateTime.UtcNow.AddMilliseconds(_config.TimeoutMs);
+            // A read with no data never returns by itself, so the deadline also cancels it.
+            using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            timeoutCts.CancelAfter(_config.TimeoutMs);
 
             while (offset < targetLength)
             {
@@ -109,7 +112,15 @@ public class TcpChannel : IChannel, IDisposable
 
                 // Asks only for the missing bytes, so data after the reply stays in the stream for
                 // the next drain.
-                int read = await _stream.ReadAsync(response.AsMemory(offset, targetLength - offset), cancellationToken);
+                int read;
+                try
+                {
+                    read = await _stream.ReadAsync(response.AsMemory(offset, targetLength - offset), timeoutCts.Token);
+                }
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+                {
+                    throw new TimeoutException($"读取 {_config.Host}:{_config.Port} 超时，已收到 {offset}/{targetLength} 字节");
+                }
                 if (read == 0)
                 {
                     // A zero-byte read means the peer closed the connection; without this check

@@ -423,7 +423,7 @@ public partial class DeviceManager : IDisposable
                 PowerOutput = outputRegs[2] / 100.0,
                 IsOutputOn = (control & 0x0001) != 0,
                 IsRemoteLocked = (control & 0x0002) != 0,
-                RegulationMode = (control & 0x0008) != 0 ? RegulationMode.CV : RegulationMode.CC,
+                RegulationMode = (control & 0x0008) != 0 ? RegulationMode.ConstantVoltage : RegulationMode.ConstantCurrent,
                 IsOcpTriggered = (control & 0x0010) != 0,
                 IsOvpTriggered = (control & 0x0020) != 0,
                 IsOtpTriggered = (control & 0x0040) != 0,
@@ -438,55 +438,71 @@ public partial class DeviceManager : IDisposable
                 data.IsOutputOn,
                 DateTime.Now);
 
-            var oldStatus = device.Status;
-            device.LatestData = data;
-            // Any protection flag puts the device in Error rather than Online, even though the
-            // read itself succeeded.
-            device.Status = data.HasProtectionTriggered ? DeviceStatus.Error : DeviceStatus.Online;
-            device.ConsecutiveErrors = 0;
-
-            DeviceDataUpdated?.Invoke(this, new DeviceDataUpdatedEventArgs(device.Info.Id, data));
-
-            if (oldStatus != device.Status)
-            {
-                DeviceStatusChanged?.Invoke(this, new DeviceStatusChangedEventArgs(
-                    device.Info.Id, oldStatus, device.Status));
-            }
-
-            if (data.HasProtectionTriggered)
-            {
-                // The key lists active protections in a fixed order, so the same set always gives
-                // the same string and a held alarm is reported once.
-                var alarmKey = BuildAlarmKey(data);
-                if (alarmKey != device.LastAlarmKey)
-                {
-                    device.LastAlarmKey = alarmKey;
-                    DeviceAlarm?.Invoke(this, new DeviceAlarmEventArgs(device.Info.Id, data));
-                }
-            }
-            else
-            {
-                // Clearing the key when protection ends lets the same alarm be reported again if
-                // it returns.
-                device.LastAlarmKey = null;
-            }
+            ApplyDeviceData(device, data);
 
             _logger?.LogDebug("立即刷新设备 {DeviceId} 成功，已触发事件", deviceId);
         }
         catch (Exception ex)
         {
             _logger?.LogWarning(ex, "立即刷新设备 {DeviceId} 失败: {Error}", deviceId, ex.Message);
-            device.ConsecutiveErrors++;
-            // A single failed refresh does not take a device offline; only three consecutive
-            // failures, counted together with polling, do.
-            if (device.ConsecutiveErrors >= 3)
+            RecordDeviceFailure(device);
+        }
+    }
+
+    /// <summary>
+    /// 应用一次成功读取的数据：更新状态、清零错误计数并触发数据、状态与告警事件
+    /// </summary>
+    private void ApplyDeviceData(ManagedDevice device, SpsDeviceData data)
+    {
+        var oldStatus = device.Status;
+        device.LatestData = data;
+        // Any protection flag puts the device in Error rather than Online, even though the
+        // read itself succeeded.
+        device.Status = data.HasProtectionTriggered ? DeviceStatus.Error : DeviceStatus.Online;
+        device.ConsecutiveErrors = 0;
+
+        DeviceDataUpdated?.Invoke(this, new DeviceDataUpdatedEventArgs(device.Info.Id, data));
+
+        if (oldStatus != device.Status)
+        {
+            DeviceStatusChanged?.Invoke(this, new DeviceStatusChangedEventArgs(
+                device.Info.Id, oldStatus, device.Status));
+        }
+
+        if (data.HasProtectionTriggered)
+        {
+            // The key lists active protections in a fixed order, so the same set always gives
+            // the same string and a held alarm is reported once.
+            var alarmKey = BuildAlarmKey(data);
+            if (alarmKey != device.LastAlarmKey)
             {
-                var oldStatus = device.Status;
-                device.Status = DeviceStatus.Offline;
-                if (oldStatus != device.Status)
-                    DeviceStatusChanged?.Invoke(this, new DeviceStatusChangedEventArgs(
-                        device.Info.Id, oldStatus, device.Status));
+                device.LastAlarmKey = alarmKey;
+                DeviceAlarm?.Invoke(this, new DeviceAlarmEventArgs(device.Info.Id, data));
             }
+        }
+        else
+        {
+            // Clearing the key when protection ends lets the same alarm be reported again if
+            // it returns.
+            device.LastAlarmKey = null;
+        }
+    }
+
+    /// <summary>
+    /// 记录一次读取失败：连续失败 3 次后设备离线
+    /// </summary>
+    private void RecordDeviceFailure(ManagedDevice device)
+    {
+        device.ConsecutiveErrors++;
+        // A single failed refresh does not take a device offline; only three consecutive
+        // failures, counted together with polling, do.
+        if (device.ConsecutiveErrors >= 3)
+        {
+            var oldStatus = device.Status;
+            device.Status = DeviceStatus.Offline;
+            if (oldStatus != device.Status)
+                DeviceStatusChanged?.Invoke(this, new DeviceStatusChangedEventArgs(
+                    device.Info.Id, oldStatus, device.Status));
         }
     }
 

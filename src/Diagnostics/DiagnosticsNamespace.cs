@@ -1,0 +1,1 @@
+namespace SpsController.Core.Diagnostics;
