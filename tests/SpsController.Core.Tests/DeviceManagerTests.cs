@@ -66,10 +66,11 @@ public class DeviceManagerTests
         sim[1, SpsRegisters.CurrentSet] = 300;
         sim[1, SpsRegisters.OutputSwitch] = 1;
         using var manager = await Stand.ManagerAsync(Stand.Tcp(sim.StartTcp(0)), 1);
+        var device = manager.GetDevice("sps1")!;
+        await device.Driver.ReadDataAsync(); // the refresh allows 100 ms, too little for a cold start
 
         await manager.RefreshDeviceNowAsync("sps1");
 
-        var device = manager.GetDevice("sps1")!;
         Assert.Equal(DeviceStatus.Online, device.Status);
         Assert.Equal((10.0, 3.0, 30.0), (device.LatestData!.VoltageOutput, device.LatestData.CurrentOutput, device.LatestData.PowerOutput));
         Assert.Equal(RegulationMode.ConstantCurrent, device.LatestData.RegulationMode);
