@@ -263,7 +263,8 @@ public class SerialChannel : IChannel, IDisposable
     {
         if (string.IsNullOrEmpty(_config.UsbVidPid)) return null;
 
-        var ports = UsbSerialPortHelper.FindPortsByVidPid(_config.UsbVidPid);
+        // 配置格式 "1A86:55D3" 转为设备 ID 中的 "VID_1A86&PID_55D3" 形式再比较
+        var ports = UsbSerialPortHelper.FindPortsByVidPid("VID_" + _config.UsbVidPid.Replace(":", "&PID_"));
         // Zero matches or several devices with the same VID:PID give no answer, so a wrong port is
         // never picked.
         if (ports.Count == 1)
