@@ -45,8 +45,9 @@ public class ChannelCommandQueue : IDisposable
         if (_isDisposed) throw new ObjectDisposedException(nameof(ChannelCommandQueue));
 
         // The caller awaits this source rather than the command itself, so a cancel can complete
-        // it while the command is still queued or running.
-        var tcs = new TaskCompletionSource<T>();
+        // it while the command is still queued or running. Its continuations run off the processor,
+        // so the caller's own code never holds up the queue.
+        var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         var queuedCommand = new QueuedCommand
         {

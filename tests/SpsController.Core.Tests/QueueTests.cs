@@ -33,6 +33,19 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task The_caller_continues_off_the_queue_so_later_commands_still_run()
+    {
+        using var queue = new ChannelCommandQueue(new FixedReplyChannel());
+        var release = new ManualResetEventSlim();
+        var caller = Task.Run(async () => { await queue.ExecuteAsync((_, _) => Task.FromResult(1)); release.Wait(); });
+        await Task.Delay(50);
+
+        Assert.Equal(2, await queue.ExecuteAsync((_, _) => Task.FromResult(2)).WaitAsync(TimeSpan.FromSeconds(2)));
+        release.Set();
+        await caller;
+    }
+
+    [Fact]
     public async Task A_command_cancelled_while_queued_never_runs()
     {
         using var queue = new ChannelCommandQueue(new FixedReplyChannel());
