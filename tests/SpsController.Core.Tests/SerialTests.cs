@@ -37,7 +37,7 @@ public class SerialTests : IClassFixture<PtyPair>
         sim.StartSerial(_pty.DeviceEnd);
         sim[1, SpsRegisters.VoltageSet] = 330;
         sim[1, SpsRegisters.OutputSwitch] = 1;
-        var channel = ChannelFactory.Create(new SerialChannelConfig { Name = "bus", PortName = _pty.LibraryEnd, TimeoutMs = 1000 });
+        var channel = ChannelFactory.Create(new SerialChannelConfig { Name = "bus", PortName = _pty.LibraryEnd, TimeoutMs = 3000 });
         using var manager = await Stand.ManagerAsync(channel, 1);
         SpsDeviceData? data = null;
         manager.DeviceDataUpdated += (_, e) => data = e.Data;

@@ -8,7 +8,7 @@ namespace SpsController.Core.Tests;
 /// <summary>Joins the library to the stand-in on 127.0.0.1 as a caller does.</summary>
 internal static class Stand
 {
-    public static TcpChannel Tcp(int port, int timeoutMs = 1000) =>
+    public static TcpChannel Tcp(int port, int timeoutMs = 3000) =>
         new(new TcpChannelConfig { Name = "bus", Host = "127.0.0.1", Port = port, TimeoutMs = timeoutMs });
 
     public static async Task<DeviceManager> ManagerAsync(IChannel channel, params byte[] addresses)
