@@ -33,6 +33,8 @@ public class ModbusTests
 
         var corrupt = new ModbusRtuClient(new FixedReplyChannel(0x01, 0x06, 0x00, 0x0A, 0x00, 0x07, 0x00, 0x00));
         await Assert.ThrowsAsync<InvalidDataException>(() => corrupt.WriteSingleRegisterAsync(1, 10, 7));
+        var otherSlave = new ModbusRtuClient(new FixedReplyChannel(0x02, 0x06, 0x00, 0x0A, 0x00, 0x07, 0xE8, 0x39));
+        await Assert.ThrowsAsync<InvalidDataException>(() => otherSlave.WriteSingleRegisterAsync(1, 10, 7));
     }
 }
 
@@ -67,6 +69,21 @@ public class DriverTests
         await driver.SetOutputAsync(true);
 
         Assert.Equal((1234, 150, 1), (sim[1, 0], sim[1, 1], sim[1, 9]));
+    }
+
+    [Fact]
+    public async Task After_a_write_the_device_is_left_alone_for_its_recovery_time()
+    {
+        using var sim = new SpsSimulator([1]);
+        using var manager = await Stand.ManagerAsync(Stand.Tcp(sim.StartTcp(0)), 1);
+        manager.DeviceRecoveryMs = 300;
+        var driver = manager.GetDevice("sps1")!.Driver;
+
+        await driver.SetOutputAsync(true);
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        await driver.ReadDataAsync();
+
+        Assert.InRange(watch.ElapsedMilliseconds, 280, 3000);
     }
 
     [Fact]

@@ -49,7 +49,8 @@ public sealed class SequenceExecutorTests : IDisposable
         var sequence = Sequence(
             new() { Action = StepAction.ConditionalJump, JumpCondition = Voltage(CompareOperator.GreaterThan, 100), JumpToStepIfTrue = 2, JumpToStepIfFalse = 3 },
             new() { Action = StepAction.ReadRecord, RecordNote = "true" },
-            new() { Action = StepAction.ReadRecord, RecordNote = "false" });
+            new() { Action = StepAction.ReadRecord, RecordNote = "false" },
+            new() { Action = StepAction.ReadRecord, RecordNote = "disabled", Enabled = false });
         sequence.LoopCount = 2;
 
         await executor.RunAsync(sequence);
@@ -80,13 +81,14 @@ public sealed class SequenceExecutorTests : IDisposable
     }
 
     [Fact]
-    public async Task Stop_during_a_wait_ends_Idle()
+    public async Task A_second_run_is_refused_and_Stop_during_a_wait_ends_Idle()
     {
         var executor = await ExecutorAsync();
         var run = executor.RunAsync(Sequence(
             new() { Action = StepAction.Wait, WaitDurationSeconds = 30 },
             new() { Action = StepAction.ToggleOutput, OutputOn = true }));
         await Stand.WaitFor(() => executor.State == ExecutionState.Running);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => executor.RunAsync(Sequence(new SequenceStep { Action = StepAction.ReadRecord })));
 
         executor.Stop();
         await run.WaitAsync(TimeSpan.FromSeconds(2));
