@@ -137,9 +137,6 @@ public class ModbusRtuClient : IModbusClient
 /// </summary>
 public class ModbusException : Exception
 {
-    public byte SlaveAddress { get; }
-    public byte Function { get; }
-
     /// <summary>
     /// 异常码（如 0x01 非法功能、0x02 非法数据地址）
     /// </summary>
@@ -148,8 +145,6 @@ public class ModbusException : Exception
     public ModbusException(byte slaveAddress, byte function, byte exceptionCode)
         : base($"从站 {slaveAddress} 功能码 0x{function:X2} 返回异常码 0x{exceptionCode:X2}")
     {
-        SlaveAddress = slaveAddress;
-        Function = function;
         ExceptionCode = exceptionCode;
     }
 }
