@@ -91,17 +91,21 @@ public class ChannelCommandQueue : IDisposable
     }
 
     /// <summary>
-    /// 执行命令 (带超时：超时后与取消相同，命令被丢弃或中止)
+    /// 执行命令 (带超时：超时从命令在通道上开始执行时计起，排队等待不计入；超时后与取消相同，命令被中止。
+    /// 排队期间 ct 仍可取消命令)
     /// </summary>
-    public async Task<T> ExecuteAsync<T>(
+    public Task<T> ExecuteAsync<T>(
         Func<IChannel, CancellationToken, Task<T>> commandFunc,
         int timeoutMs,
         CancellationToken ct,
         int priority = 0)
     {
-        using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeoutCts.CancelAfter(timeoutMs);
-        return await ExecuteAsync(commandFunc, priority, timeoutCts.Token);
+        return ExecuteAsync(async (channel, token) =>
+        {
+            using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(token);
+            timeoutCts.CancelAfter(timeoutMs);
+            return await commandFunc(channel, timeoutCts.Token);
+        }, priority, ct);
     }
 
     private async Task ProcessCommandsAsync()

@@ -65,13 +65,20 @@ public class DeviceManagerTests
         sim[1, SpsRegisters.VoltageSet] = 1000;
         sim[1, SpsRegisters.CurrentSet] = 300;
         sim[1, SpsRegisters.OutputSwitch] = 1;
-        using var manager = await Stand.ManagerAsync(Stand.Tcp(sim.StartTcp(0)), 1);
+        // Address 7 never answers, so each poll of it holds the line for the channel's 300 ms.
+        using var manager = await Stand.ManagerAsync(Stand.Tcp(sim.StartTcp(0), timeoutMs: 300), 1, 7);
         var device = manager.GetDevice("sps1")!;
-        await device.Driver.ReadDataAsync(); // the refresh allows 100 ms, too little for a cold start
+        var polled = new TaskCompletionSource();
+        manager.StartPolling();
+        await Stand.WaitFor(() => device.Status == DeviceStatus.Online);
+        manager.DeviceDataUpdated += (_, e) => { if (e.DeviceId == "sps1") polled.TrySetResult(); };
+        await polled.Task;
+        await Task.Delay(50); // the poll of address 7 is now on the line
 
         await manager.RefreshDeviceNowAsync("sps1");
+        await manager.StopPollingAsync();
 
-        Assert.Equal(DeviceStatus.Online, device.Status);
+        Assert.Equal((DeviceStatus.Online, 0), (device.Status, device.ConsecutiveErrors));
         Assert.Equal((10.0, 3.0, 30.0), (device.LatestData!.VoltageOutput, device.LatestData.CurrentOutput, device.LatestData.PowerOutput));
         Assert.Equal(RegulationMode.ConstantCurrent, device.LatestData.RegulationMode);
     }
