@@ -86,6 +86,9 @@ public class ChannelCommandQueue : IDisposable
 
         // 监听取消请求
         using var registration = cancellationToken.Register(() => tcs.TrySetCanceled(cancellationToken));
+        // Dispose stops the processor, so a command still waiting would never run: its caller is
+        // cancelled then.
+        using var shutdownRegistration = _shutdownCts.Token.Register(() => tcs.TrySetCanceled());
 
         return await tcs.Task;
     }
@@ -207,6 +210,9 @@ public class ChannelCommandQueue : IDisposable
             else
             {
                 _logger?.LogWarning("通道 {Channel} 命令队列停止超时", _channel.Name);
+                // The processor still runs its command and then reads the token source, so what it
+                // uses is not disposed under it.
+                return;
             }
         }
         catch (Exception ex)

@@ -35,6 +35,8 @@ public class TcpChannel : IChannel, IDisposable
             return; // 已连接
         }
 
+        // A client left from a failed connect or a dropped peer is released before it is replaced.
+        _tcpClient?.Dispose();
         _tcpClient = new TcpClient
         {
             ReceiveTimeout = _config.TimeoutMs,

@@ -43,21 +43,25 @@ public static class UsbSerialPortHelper
     public static List<UsbSerialPortInfo> EnumerateUsbSerialPorts()
     {
         // 快速返回缓存
-        if (_cachedPorts is not null && (DateTime.UtcNow - _cacheTime).TotalMilliseconds < CacheTtlMs)
+        // The list is read once, so an InvalidateCache on another thread cannot null it between
+        // the check and the return.
+        var cached = _cachedPorts;
+        if (cached is not null && (DateTime.UtcNow - _cacheTime).TotalMilliseconds < CacheTtlMs)
         {
             // This check runs outside the lock, so callers hitting a fresh cache never wait on a
             // slow WMI query.
-            return _cachedPorts;
+            return cached;
         }
 
         lock (_queryLock)
         {
-            // 二次检查
-            if (_cachedPorts is not null && (DateTime.UtcNow - _cacheTime).TotalMilliseconds < CacheTtlMs)
+            // 二次检查 (InvalidateCache does not take the lock, so the list is read once here too)
+            cached = _cachedPorts;
+            if (cached is not null && (DateTime.UtcNow - _cacheTime).TotalMilliseconds < CacheTtlMs)
             {
                 // Re-checked under the lock so threads that waited behind a running query reuse
                 // its result instead of querying again.
-                return _cachedPorts;
+                return cached;
             }
 
             var results = new List<UsbSerialPortInfo>();

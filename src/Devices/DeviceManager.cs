@@ -170,12 +170,14 @@ public partial class DeviceManager : IDisposable
         }
 
         // One task per channel: devices on the same channel are polled in turn, while separate
-        // channels run in parallel.
+        // channels run in parallel. The token is taken now, so a task that starts late still
+        // belongs to this run.
+        var pollingToken = _pollingCts.Token;
         foreach (var channelGroup in _devices.Values.GroupBy(d => d.Info.ChannelName))
         {
             var channelName = channelGroup.Key;
             var task = Task.Run(
-                () => PollChannelDevicesAsync(channelName, channelGroup.ToList(), _pollingCts!.Token));
+                () => PollChannelDevicesAsync(channelName, channelGroup.ToList(), pollingToken));
             _pollingTasks.Add(task);
         }
 
@@ -189,9 +191,13 @@ public partial class DeviceManager : IDisposable
     {
         if (!_isPolling) return;
 
-        _logger?.LogDebug("开始停止轮询，等待 {Count} 个任务完成...", _pollingTasks.Count);
+        // This run's token source and tasks are kept here, so a StartPolling during the wait
+        // keeps its own.
+        var pollingCts = _pollingCts;
+        var pollingTasks = _pollingTasks.ToArray();
+        _logger?.LogDebug("开始停止轮询，等待 {Count} 个任务完成...", pollingTasks.Length);
 
-        _pollingCts?.Cancel();
+        pollingCts?.Cancel();
         // The flag is cleared before waiting, so a new StartPolling can begin even if the old
         // tasks have not yet finished.
         _isPolling = false;
@@ -200,7 +206,7 @@ public partial class DeviceManager : IDisposable
         {
             // Waiting stops after two seconds; tasks still running are left to end on their own
             // after cancellation.
-            await Task.WhenAll(_pollingTasks).WaitAsync(TimeSpan.FromSeconds(2));
+            await Task.WhenAll(pollingTasks).WaitAsync(TimeSpan.FromSeconds(2));
             _logger?.LogInformation("数据轮询已停止");
         }
         catch (TimeoutException)
@@ -212,9 +218,12 @@ public partial class DeviceManager : IDisposable
             _logger?.LogDebug("轮询任务取消: {Error}", ex.Message);
         }
 
-        _pollingTasks.Clear();
-        _pollingCts?.Dispose();
-        _pollingCts = null;
+        if (_pollingCts == pollingCts)
+        {
+            _pollingTasks.Clear();
+            _pollingCts = null;
+        }
+        pollingCts?.Dispose();
     }
 
     /// <summary>

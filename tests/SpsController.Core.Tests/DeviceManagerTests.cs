@@ -84,6 +84,30 @@ public class DeviceManagerTests
     }
 
     [Fact]
+    public async Task Polling_started_again_while_a_stop_still_waits_runs_and_stops_again()
+    {
+        using var sim = new SpsSimulator([1]);
+        // Address 7 never answers, so the poller is waiting on the line when the stop comes.
+        using var manager = await Stand.ManagerAsync(Stand.Tcp(sim.StartTcp(0), timeoutMs: 300), 1, 7);
+        int updates = 0;
+        manager.DeviceDataUpdated += (_, _) => Interlocked.Increment(ref updates);
+        manager.StartPolling();
+        await Stand.WaitFor(() => updates > 0);
+        await Task.Delay(50);
+
+        var stopping = manager.StopPollingAsync();
+        manager.StartPolling();
+        await stopping;
+        int restarted = updates;
+        await Stand.WaitFor(() => updates > restarted);
+        await manager.StopPollingAsync();
+        int stopped = updates;
+        await Task.Delay(800);
+
+        Assert.Equal(stopped, updates);
+    }
+
+    [Fact]
     public async Task A_device_that_never_answers_goes_Offline_after_three_failures()
     {
         using var sim = new SpsSimulator([1]);

@@ -74,4 +74,17 @@ public class QueueTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => slow.WaitAsync(TimeSpan.FromSeconds(2)));
         Assert.Equal(2, await queue.ExecuteAsync((_, _) => Task.FromResult(2)));
     }
+
+    [Fact]
+    public async Task Dispose_ends_the_commands_still_waiting_in_the_queue()
+    {
+        var queue = new ChannelCommandQueue(new FixedReplyChannel());
+        bool started = false;
+        var running = queue.ExecuteAsync(async (_, _) => { started = true; await Task.Delay(200); return 1; });
+        await Stand.WaitFor(() => started);
+        var waiting = queue.ExecuteAsync((_, _) => Task.FromResult(2));
+
+        queue.Dispose();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => waiting.WaitAsync(TimeSpan.FromSeconds(2)));
+    }
 }
