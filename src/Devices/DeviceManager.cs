@@ -414,11 +414,11 @@ public partial class DeviceManager : IDisposable
             // Both reads go through the channel's command queue so they never interleave with
             // polling traffic on the shared line.
             var outputRegs = await ctx.CommandQueue.ExecuteAsync(
-                async (channel, ctInternal) => await ctx.Modbus.ReadHoldingRegistersAsync(slaveAddr, 2, 3, ctInternal),
+                async (channel, ctInternal) => await ctx.Modbus.ReadHoldingRegistersAsync(slaveAddr, SpsRegisters.VoltageOutput, 3, ctInternal),
                 timeoutMs: 100, ct: ct);
 
             var controlRegs = await ctx.CommandQueue.ExecuteAsync(
-                async (channel, ctInternal) => await ctx.Modbus.ReadHoldingRegistersAsync(slaveAddr, 89, 1, ctInternal),
+                async (channel, ctInternal) => await ctx.Modbus.ReadHoldingRegistersAsync(slaveAddr, SpsRegisters.SystemStatus, 1, ctInternal),
                 timeoutMs: 100, ct: ct);
 
             // Register 89 holds the control bits: bit 0 output on, bit 1 remote lock, bit 3 CV
