@@ -385,7 +385,7 @@ public partial class DeviceManager : IDisposable
         _devices.Clear();
         _pollingCts?.Dispose();
 
-        System.GC.SuppressFinalize(this);
+        GC.SuppressFinalize(this);
         _logger?.LogInformation("DeviceManager 已释放");
     }
 
@@ -537,7 +537,7 @@ public partial class DeviceManager : IDisposable
     private static string BuildAlarmKey(SpsDeviceData data)
     {
         // Order is OVP, OCP, OTP; with no protection active the key is an empty string.
-        var keys = new System.Collections.Generic.List<string>(3);
+        var keys = new List<string>(3);
         if (data.IsOvpTriggered) keys.Add("OVP");
         if (data.IsOcpTriggered) keys.Add("OCP");
         if (data.IsOtpTriggered) keys.Add("OTP");
